@@ -2,8 +2,6 @@ using BepInEx;
 using HarmonyLib;
 using Photon.Realtime;
 using UnboundLib;
-using UnboundLib.Cards;
-using UnboundLib.GameModes;
 using UnityEngine;
 
 namespace URLFaceItemsPlus {

@@ -2,13 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Character;
 using TMPro;
 using UnboundLib.Networking;
 using UnboundLib.Utils.UI;
 using UnityEngine;
 using UnityEngine.UI;
-using Random = UnityEngine.Random;
 
 namespace URLFaceItemsPlus
 {

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using PlayerCustomization;
 using System;
 using System.Diagnostics;
 using TMPro;
