@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-public class ImageTests
+public class ImageTests : GameTest
 {
     private const CharacterItemType Eyes = CharacterItemType.Eyes;
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-public class LoadTests
+public class LoadTests : GameTest
 {
     [Fact]
     public void LoadingAppliesEveryPatchAndRegistersCreditsAndThirtySixItems()

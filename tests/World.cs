@@ -60,6 +60,8 @@ internal static class World
         CacheDefaultLink();
     }
 
+    public static void Start() { }
+
     /// <summary>Puts an image in the download cache for the default link, so no test reaches its host.</summary>
     public static void CacheDefaultLink() => File.WriteAllBytes(ImageStore.CachePath(FaceItemManager.DefaultURL), Png(5, 5));
 
@@ -135,6 +137,12 @@ internal static class World
         Click(Page(typeMenu), slotName);
         return new Slot(Page(slotName));
     }
+}
+
+/// <summary>Every test class runs in the one game.</summary>
+public abstract class GameTest
+{
+    protected GameTest() => World.Start();
 }
 
 /// <summary>A slot's page, read the way it is laid out.</summary>
