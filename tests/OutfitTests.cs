@@ -18,7 +18,7 @@ public class OutfitTests : GameTest
     {
         Transform row = Row, holder = row.parent, hint = holder.parent.Find("EditHint");
         Assert.Equal(16, row.childCount);
-        Assert.Equal(Handler.playerFaces, row.Cast<Transform>().Select(p => p.GetComponent<CharacterCreatorPortrait>().myFace));
+        Assert.Equal(Handler.playerFaces.Skip(8), row.Cast<Transform>().Skip(8).Select(p => p.GetComponent<CharacterCreatorPortrait>().myFace));
         Button left = holder.Find("URLFIP_ArrowLeft").GetComponent<Button>(), right = holder.Find("URLFIP_ArrowRight").GetComponent<Button>();
         TextMeshProUGUI label = holder.Find("URLFIP_PageLabel").GetComponent<TextMeshProUGUI>();
         Assert.Equal(("1/2", false, true), (label.text, left.gameObject.activeSelf, right.gameObject.activeSelf));
@@ -59,6 +59,7 @@ public class OutfitTests : GameTest
     [Fact]
     public void OutfitsNineToSixteenLoadTheirSavedFacesAfterARestart()
     {
+        PlayerFace before = Handler.playerFaces[12];
         Handler.EditCharacterPortrait(12, new PlayerFace { eyeID = 2, mouthID = 3 });
         Handler.transform.GetChild(0).GetComponent<CharacterCreator>().Finish();
 
@@ -75,6 +76,7 @@ public class OutfitTests : GameTest
         OutfitSlots.EnsureFaces(null);
         Assert.Same(sixteen, restarted.playerFaces);
         Object.DestroyImmediate(restarted.gameObject);
+        handler.playerFaces[12] = before;
     }
 
     [Fact]

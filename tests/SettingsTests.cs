@@ -33,6 +33,7 @@ public class SettingsTests : GameTest
         Assert.Equal((0.5f, 0.25f), (value, color.a));
         Assert.Equal(-45, preview.transform.localEulerAngles.z);
         World.Click(slot.Page, "Reset slot");
+        World.Click(slot.Page, "Back");
     }
 
     [Fact]
@@ -51,6 +52,7 @@ public class SettingsTests : GameTest
         slot.Name.text = new string('x', 32);
         Assert.Equal(new string('x', 32), FaceItemManager.GetName(6, Mouth));
         World.Click(slot.Page, "Reset slot");
+        World.Click(slot.Page, "Back");
     }
 
     [Fact]
@@ -70,6 +72,7 @@ public class SettingsTests : GameTest
         World.Until(() => !slot.Status.Contains("Loading"));
         Assert.Equal("<color=#8CE68C>Loaded: PNG, 5x5</color>", slot.Status);
         Assert.Equal(FaceItemManager.DefaultURL, FaceItemManager.GetURL(7, Mouth));
+        World.Click(slot.Page, "Back");
     }
 
     [Fact]

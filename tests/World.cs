@@ -62,8 +62,15 @@ internal static class World
 
     public static void Start() { }
 
-    /// <summary>Puts an image in the download cache for the default link, so no test reaches its host.</summary>
-    public static void CacheDefaultLink() => File.WriteAllBytes(ImageStore.CachePath(FaceItemManager.DefaultURL), Png(5, 5));
+    /// <summary>
+    /// Sets up the running client's store, as its plug-in does, with an image in the download cache
+    /// for the default link, so that no test reaches the default link's host.
+    /// </summary>
+    public static void CacheDefaultLink()
+    {
+        ImageStore.Init();
+        File.WriteAllBytes(ImageStore.CachePath(FaceItemManager.DefaultURL), Png(5, 5));
+    }
 
     /// <summary>Serves the bytes at a path of the test server and returns its link.</summary>
     public static string Serve(string path, byte[] body)
