@@ -221,7 +221,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime => Engine.Step;
         public static float realtimeSinceStartup => time;
     }
 }

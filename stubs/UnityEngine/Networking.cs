@@ -22,7 +22,6 @@ namespace UnityEngine.Networking
         public string url { get; private set; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; } = new();
 
         public static UnityWebRequest Get(string uri) => new() { url = uri };
@@ -35,10 +34,9 @@ namespace UnityEngine.Networking
                 try
                 {
                     using HttpResponseMessage response = await client.GetAsync(url);
-                    responseCode = (long)response.StatusCode;
                     downloadHandler.data = await response.Content.ReadAsByteArrayAsync();
                     result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                    error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                    error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}";
                 }
                 catch (Exception e)
                 {

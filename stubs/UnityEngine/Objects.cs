@@ -31,8 +31,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => o != null;
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -209,7 +207,7 @@ namespace UnityEngine
         private Transform parentValue;
         internal readonly List<Transform> children = new();
 
-        public Transform parent { get => parentValue; set => SetParent(value); }
+        public Transform parent => parentValue;
         public int childCount => children.Count;
         public Transform root => parentValue == null ? this : parentValue.root;
         public Vector3 localPosition { get => local; set => local = value; }
