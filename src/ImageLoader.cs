@@ -95,8 +95,9 @@ namespace URLFaceItemsPlus
             yield return null;
 
             byte[] bytes;
-            string cachePath = null;
-            if (ImageStore.IsLocal(source))
+            bool downloaded = false;
+            string cachePath = ImageStore.IsLocal(source) ? null : ImageStore.CachePath(source);
+            if (cachePath == null)
             {
                 bytes = ImageStore.ReadUpload(ImageStore.HashFromSource(source));
                 if (bytes == null)
@@ -105,9 +106,9 @@ namespace URLFaceItemsPlus
                     yield break;
                 }
             }
-            else if (!forceRefresh && File.Exists(ImageStore.CachePath(source)))
+            else if (!forceRefresh && File.Exists(cachePath))
             {
-                bytes = File.ReadAllBytes(ImageStore.CachePath(source));
+                bytes = File.ReadAllBytes(cachePath);
             }
             else
             {
@@ -119,7 +120,7 @@ namespace URLFaceItemsPlus
                     yield break;
                 }
                 bytes = request.downloadHandler.data;
-                cachePath = ImageStore.CachePath(source);
+                downloaded = true;
             }
 
             LoadedImage image = Decode(bytes, out string error);
@@ -130,7 +131,7 @@ namespace URLFaceItemsPlus
             }
 
             // Only a download that decodes is kept, so a broken link is fetched again next time.
-            if (cachePath != null)
+            if (downloaded)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(cachePath));
                 File.WriteAllBytes(cachePath, bytes);

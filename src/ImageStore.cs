@@ -47,7 +47,7 @@ namespace URLFaceItemsPlus
         {
             string hash = Hash(bytes);
             Directory.CreateDirectory(Uploads);
-            File.WriteAllBytes(Path.Combine(Uploads, hash), bytes);
+            File.WriteAllBytes(UploadPath(hash), bytes);
             return LocalPrefix + hash;
         }
 
