@@ -30,6 +30,8 @@ public class OutfitTests : GameTest
 
         Vector3 home = hint.localPosition;
         Vector3 offset = hint.position - row.GetChild(0).position;
+        // The game's row layout puts portrait 12 fourth on page 2, away from portrait 1 and the hint's home.
+        row.GetChild(11).localPosition = row.GetChild(8).localPosition + new Vector3(3 * 110f, 0f, 0f);
         row.GetChild(11).GetComponent<CharacterCreatorPortrait>().ClickButton();
         Engine.RunFrame();
         Assert.Equal(row.GetChild(11).position + offset, hint.position);
