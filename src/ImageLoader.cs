@@ -169,6 +169,11 @@ namespace URLFaceItemsPlus
                         image.Width = frame.Width;
                         image.Height = frame.Height;
                     }
+                    // A GIF cut off before its first frame decodes to none, and is no image to show.
+                    if (frames.Count == 0)
+                    {
+                        throw new InvalidDataException("it has no frames");
+                    }
                     image.Frames = frames.ToArray();
                     image.Delays = delays.ToArray();
                 }

@@ -30,6 +30,7 @@ public class ImageTests : GameTest
         {
             (World.Server + "missing.png", "Download failed: HTTP/1.1 404 Not Found"),
             (World.Serve("page.html", "<html></html>"u8.ToArray()), "That isn't an image (PNG, JPG or GIF)."),
+            (World.Serve("cut.gif", World.Gif(2, 2)), "Couldn't read that GIF: it has no frames"),
             (World.Serve("photo.webp", "RIFF\0\0\0\0WEBPVP8 "u8.ToArray()), "WEBP images can't be shown in ROUNDS. Use a PNG, JPG or GIF."),
             ("   ", "Paste an image link or upload a file."),
             ("not a link", "That doesn't look like a link."),
