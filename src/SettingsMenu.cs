@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using TMPro;
 using UnboundLib.Networking;
 using UnboundLib.Utils.UI;
@@ -64,10 +65,11 @@ namespace URLFaceItemsPlus
                 GameObject slotMenu = MenuHandler.CreateMenu(itemName, () => OpenSlot(id, type), menu, 45);
 
                 // The list entry sits under the scroll content when the menu scrolls, or directly
-                // under Group otherwise. If neither is found, the label is not tracked and just
-                // won't follow renames.
+                // under Group otherwise. The last entry of that name is the one just made, as other
+                // slots may share the name. If none is found, the label is not tracked and just won't
+                // follow renames.
                 Transform host = menu.transform.Find("Group/Grid/Scroll View/Viewport/Content") ?? menu.transform.Find("Group");
-                TextMeshProUGUI nameLabel = host?.Find(itemName)?.GetComponentInChildren<TextMeshProUGUI>();
+                TextMeshProUGUI nameLabel = host?.Cast<Transform>().LastOrDefault(t => t.name == itemName)?.GetComponentInChildren<TextMeshProUGUI>();
                 if (nameLabel != null)
                 {
                     Labels(id, type).Add(nameLabel);

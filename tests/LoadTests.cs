@@ -40,7 +40,7 @@ public class LoadTests : GameTest
         foreach ((string menu, CharacterItemType type) in new[] { ("Eyes", CharacterItemType.Eyes), ("Mouths", CharacterItemType.Mouth), ("Details", CharacterItemType.Detail) })
         {
             Assert.NotNull(group.Find(menu).GetComponent<Button>());
-            Assert.Equal(Enumerable.Range(0, 12).Select(i => FaceItemManager.DefaultName(i, type)),
+            Assert.Equal(Enumerable.Range(0, 12).Select(i => FaceItemManager.GetName(i, type)),
                 World.Page(menu).Find("Group").Cast<Transform>().Skip(3).Select(t => t.name));
         }
 

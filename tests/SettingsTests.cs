@@ -1,6 +1,7 @@
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using URLFaceItemsPlus;
 using Xunit;
 
@@ -53,6 +54,15 @@ public class SettingsTests : GameTest
         Assert.Equal(new string('x', 32), FaceItemManager.GetName(6, Mouth));
         World.Click(slot.Page, "Reset slot");
         World.Click(slot.Page, "Back");
+
+        // Of two slots saved under one name, each list button follows its own slot.
+        Transform list = World.Page("Mouths").Find("Group");
+        list.GetChild(14).GetComponent<Button>().onClick.Invoke();
+        Slot twin = new(World.Settings.parent.Cast<Transform>().Last(t => t.name == "Twin"));
+        twin.Name.text = "Wink";
+        Assert.Equal(new[] { "TWIN", "WINK" }, list.Cast<Transform>().Skip(13).Select(t => t.GetComponentInChildren<TextMeshProUGUI>(true).text));
+        twin.Name.text = "Twin";
+        World.Click(twin.Page, "Back");
     }
 
     [Fact]

@@ -55,6 +55,9 @@ internal static class World
 
         Application.logMessageReceived += (message, _, _) => Logs.Add(message);
         GameScene.Build();
+        // Two slots saved under one name before the game starts.
+        FaceItemManager.SetName(10, CharacterItemType.Mouth, "Twin");
+        FaceItemManager.SetName(11, CharacterItemType.Mouth, "Twin");
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         Engine.RunFrames(3);
         CacheDefaultLink();
