@@ -284,6 +284,10 @@ namespace URLFaceItemsPlus
         // Typed links and uploads both funnel through here.
         private static void Apply(SlotUI slot, string raw, bool forceRefresh)
         {
+            // Each apply bumps the slot's token; a load that answers with a stale token belongs to
+            // an older choice and is ignored.
+            int token = ++slot.loadToken;
+
             // The field shows this placeholder for local uploads, so the stored source is used
             // instead of the literal text.
             if (raw == "(uploaded from PC)")
@@ -330,6 +334,7 @@ namespace URLFaceItemsPlus
 
             ImageLoader.Load(source, delegate (LoadedImage img)
             {
+                if (token != slot.loadToken) return;
                 // The URL is stored only after a successful load. On failure the slot keeps its
                 // previous working source.
                 FaceItemManager.SetURL(slot.id, slot.type, source);
@@ -343,6 +348,7 @@ namespace URLFaceItemsPlus
                 }
             }, delegate (string err)
             {
+                if (token != slot.loadToken) return;
                 // Keep the old one until this actually loads.
                 slot.Status(Bad, err == "__missing_local__" ? "That uploaded file is missing. Upload it again." : err);
             }, forceRefresh);
@@ -444,14 +450,17 @@ namespace URLFaceItemsPlus
 
                 string source = FaceItemManager.GetURL(id, type);
                 slot.Status(Info, "Loading...");
+                // Not bumped: a link still being applied keeps its load, and a later apply makes
+                // this status stale.
+                int token = slot.loadToken;
                 // The stored source is loaded here only to report its status. The preview item
                 // comes from the slot's prefab.
                 ImageLoader.Load(source, delegate (LoadedImage img)
                 {
-                    slot.Status(Good, "Loaded: " + img.Describe());
+                    if (token == slot.loadToken) slot.Status(Good, "Loaded: " + img.Describe());
                 }, delegate (string err)
                 {
-                    slot.Status(Bad, err == "__missing_local__" ? "That uploaded file is missing. Upload it again." : err);
+                    if (token == slot.loadToken) slot.Status(Bad, err == "__missing_local__" ? "That uploaded file is missing. Upload it again." : err);
                 });
             }
         }
@@ -486,6 +495,7 @@ namespace URLFaceItemsPlus
             public TextMeshProUGUI status;
             public RectTransform previewTop, previewBottom;
             public bool suppress;
+            public int loadToken;
 
             public void Status(string color, string msg)
             {

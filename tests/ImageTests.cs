@@ -87,6 +87,8 @@ public class ImageTests : GameTest
     {
         Slot slot = World.Open("Eyes", "EYES 3");
         slot.Click("Paste link");
+        // The load that opening the slot started ends later and leaves this status alone.
+        Engine.RunFrames(2);
         Assert.Contains("Paste an image link or upload a file.", slot.Status);
         Assert.Null(slot.Page.Find("Group/Row/Upload from PC"));
     }

@@ -73,6 +73,10 @@ public class SettingsTests : GameTest
         slot.Slider("Size").value = 3;
         slot.Slider("Rotation").value = 30;
         slot.Name.text = "Old";
+        // A link still loading when the slot is reset is not stored once it arrives.
+        string late = World.Serve("late.png", World.Png(4, 4));
+        slot.Link.text = late;
+        Engine.RunFrames(31);
 
         slot.Click("Reset slot");
         Assert.Equal(new[] { 1, 0, 1, 1, 0, 1f }, FaceItemManager.GetLook(7, Mouth));
@@ -80,6 +84,7 @@ public class SettingsTests : GameTest
         Assert.Equal(("MOUTH 8", "MOUTH 8"), (FaceItemManager.GetName(7, Mouth), slot.Header));
         Assert.Equal(FaceItemManager.DefaultURL, slot.Link.text);
         World.Until(() => !slot.Status.Contains("Loading"));
+        World.Until(() => System.IO.File.Exists(ImageStore.CachePath(late)));
         Assert.Equal("<color=#8CE68C>Loaded: PNG, 5x5</color>", slot.Status);
         Assert.Equal(FaceItemManager.DefaultURL, FaceItemManager.GetURL(7, Mouth));
         World.Click(slot.Page, "Back");
