@@ -77,7 +77,7 @@ namespace URLFaceItemsPlus
             }
         }
 
-        internal static void EnableInvites(global::Landfall.Network.ClientSteamLobby lobby)
+        internal static void EnableInvites(Landfall.Network.ClientSteamLobby lobby)
         {
             try
             {
@@ -96,7 +96,7 @@ namespace URLFaceItemsPlus
         }
     }
 
-    [HarmonyPatch(typeof(global::Landfall.Network.ClientSteamLobby), "OnLobbyJoinRequest")]
+    [HarmonyPatch(typeof(Landfall.Network.ClientSteamLobby), "OnLobbyJoinRequest")]
     internal static class Patch_ClientSteamLobby_OnLobbyJoinRequest
     {
         /// <summary>
@@ -104,7 +104,7 @@ namespace URLFaceItemsPlus
         /// same method.
         /// </summary>
         [HarmonyPriority(800)]
-        private static void Prefix(global::Landfall.Network.ClientSteamLobby __instance)
+        private static void Prefix(Landfall.Network.ClientSteamLobby __instance)
         {
             // Cleanup runs before the lobby is reactivated, so the join starts from a closed
             // preview, closed editors and online mode.
