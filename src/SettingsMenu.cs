@@ -95,8 +95,6 @@ namespace URLFaceItemsPlus
 
         private static void BuildSlotMenu(GameObject menu, CharacterItemType type, int id)
         {
-            Color labelColor = new(0.75f, 0.75f, 0.75f);
-
             Slider scaleSlider = null, brightnessSlider = null, opacitySlider = null, rotationSlider = null, gifSpeedSlider = null;
 
             SlotUI slot = new()
