@@ -32,7 +32,7 @@ namespace URLFaceItemsPlus {
             }
 
             // Already expanded earlier.
-            if (portraits == 16 && row.childCount == 16) {
+            if (portraits == OutfitSlots.Count && row.childCount == OutfitSlots.Count) {
                 return outfitRow.expanded = true;
             }
             // Any other child or portrait count means an unfamiliar layout, so nothing is cloned.
@@ -43,7 +43,7 @@ namespace URLFaceItemsPlus {
             var template = row.GetChild(0).gameObject;
             // Clones get indices 8 to 15 and only receive a preset when the handler's face list is
             // long enough; otherwise they keep the template's face.
-            for (int i = 8; i < 16; i++) {
+            for (int i = 8; i < OutfitSlots.Count; i++) {
                 var clone = Instantiate(template, row, false);
                 clone.name = template.name;
                 var portrait = clone.GetComponent<CharacterCreatorPortrait>();
