@@ -22,7 +22,7 @@ namespace URLFaceItemsPlus
 
         public static void Build(GameObject menu)
         {
-            MenuHandler.CreateText("URL Face Items Plus".ToUpper(), menu, out TextMeshProUGUI _, 60);
+            MenuHandler.CreateText(Plugin.ModName.ToUpper(), menu, out TextMeshProUGUI _, 60);
             MenuHandler.CreateText("Put any image or GIF on your character", menu, out _, 30, false, new Color(0.75f, 0.75f, 0.75f));
             MenuHandler.CreateText(" ", menu, out _, 20);
 
